@@ -127,6 +127,11 @@ internal static class CadNormalizer
             Console.Error.WriteLine(exception.Message);
             return 2;
         }
+        catch (JsonException exception)
+        {
+            Console.Error.WriteLine("选项JSON格式错误: " + exception.Message);
+            return 2;
+        }
         catch (Exception exception)
         {
             Console.Error.WriteLine("CAD解析失败: " + exception.Message);
@@ -166,7 +171,7 @@ internal static class CadNormalizer
                 optionsJson,
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new AnalyzeOptions("auto", 120, 2800, false);
         // Values are range-checked only after parsing. Malformed JSON throws JsonException, which
-        // exits with 3, not 2.
+        // exits with 2 like the range errors.
         if (options.SingleWallThicknessMm is < 20 or > 1000)
         {
             throw new ArgumentException("单线墙厚必须在20-1000毫米之间");
@@ -207,7 +212,7 @@ internal static class CadNormalizer
             "ussurveyfeet" or "ussurveyfoot" => (304.8006096012192, true),
             "unitless" when !string.IsNullOrWhiteSpace(requested) && !requested.Equals("auto", StringComparison.OrdinalIgnoreCase) => (1, true),
             "unitless" => (1, false),
-            _ => throw new ArgumentException("无法识别CAD单位" + detected + "，请手动选择源单位")
+            _ => throw new ArgumentException("无法识别CAD单位" + normalized + "，请手动选择源单位")
         };
     }
 
@@ -260,8 +265,8 @@ internal static class CadNormalizer
                 {
                     continue;
                 }
-                var bStart = b.Project(a.A);
-                var bEnd = b.Project(a.B);
+                var bStart = a.Project(b.A);
+                var bEnd = a.Project(b.B);
                 var overlapStart = Math.Max(0, Math.Min(bStart, bEnd));
                 var overlapEnd = Math.Min(a.Length, Math.Max(bStart, bEnd));
                 // The shared run must reach 120 mm or a quarter of the shorter segment, whichever
@@ -313,9 +318,9 @@ internal static class CadNormalizer
 
         if (options.IncludeSingleLineWalls)
         {
-            // Only segments of kept paired walls are marked as used. Segments from merged-away or
-            // rejected pairs can still become single-line walls.
-            var used = merged.SelectMany(item => item.SourceIds).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            // Segments of every accepted pair, kept or merged away, are marked as used. Segments
+            // from rejected pairs can still become single-line walls.
+            var used = candidates.SelectMany(item => item.SourceIds).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var segment in structural.Where(item => item.Length >= 500 && !used.Contains(item.SourceId)))
             {
                 // The fixed 0.58 is below the 0.9 needed at confirmation, so single-line walls
