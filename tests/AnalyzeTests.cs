@@ -105,8 +105,8 @@ public sealed class AnalyzeTests : IDisposable
         Assert.Equal(2, walls.Count);
         Assert.Equal((0, 120, 3000, 120), Ends(Assert.Single(walls, wall => wall.GetProperty("sourceMode").GetString() == "paired")));
         var single = Assert.Single(walls, wall => wall.GetProperty("sourceMode").GetString() == "single");
-        Assert.Equal((0, 2000, 2000, 2000, 200, "candidate"), (Ends(single).Item1, Ends(single).Item2, Ends(single).Item3, Ends(single).Item4,
-            single.GetProperty("thicknessMm").GetDouble(), single.GetProperty("status").GetString()));
+        Assert.Equal((0, 2000, 2000, 2000), Ends(single));
+        Assert.Equal((200, "candidate"), (single.GetProperty("thicknessMm").GetDouble(), single.GetProperty("status").GetString()));
         Assert.Contains(document.GetProperty("diagnostics").EnumerateArray(), item => item.GetProperty("code").GetString() == "single-wall");
     }
 

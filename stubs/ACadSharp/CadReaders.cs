@@ -62,7 +62,8 @@ public abstract class CadReaderBase : IDisposable
             }
             else if (section == "ENTITIES")
             {
-                Entity? entity = Value(67) == "1" ? null : type switch
+                var paperSpace = Value(67) == "1";
+                Entity? entity = paperSpace ? null : type switch
                 {
                     "LINE" => new Line { StartPoint = Point(10), EndPoint = Point(11) },
                     "LWPOLYLINE" => new LwPolyline
@@ -77,7 +78,7 @@ public abstract class CadReaderBase : IDisposable
                 };
                 if (entity is null)
                 {
-                    Notify($"未读取实体 {type}{(Value(67) == "1" ? "（图纸空间）" : "")}");
+                    Notify($"未读取实体 {type}{(paperSpace ? "（图纸空间）" : "")}");
                     continue;
                 }
                 var layerName = Value(8) ?? "0";
