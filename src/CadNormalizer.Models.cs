@@ -41,7 +41,7 @@ internal sealed record Segment(
         // Flips so the direction points toward +X, or +Y when vertical, so that parallel lines
         // drawn in opposite directions share one direction and normal and their projections and
         // distances compare.
-        if (direction.X < 0 || (Math.Abs(direction.X) < 0.000001 && direction.Y < 0))
+        if (direction.X < -0.000001 || (Math.Abs(direction.X) < 0.000001 && direction.Y < 0))
         {
             (a, b) = (b, a);
             direction = direction.Scale(-1);

@@ -78,6 +78,10 @@ public sealed class AnalyzeTests : IDisposable
         var exterior = walls.Where(wall => wall.GetProperty("kind").GetString() == "exterior").ToList();
         Assert.All(exterior, wall => Assert.Equal(240, wall.GetProperty("thicknessMm").GetDouble()));
         Assert.Equal([(120, 240, 120, 3760), (240, 120, 5760, 120), (240, 3880, 5760, 3880), (5880, 240, 5880, 3760)], exterior.Select(Ends));
+
+        var (_, upright, _) = await Analyze(Dxf(4, Line("WALL", 0, 0, -0.001, 3000), Line("WALL", 240, 0, 240, 3000)));
+        var (_, startY, _, endY) = Ends(Assert.Single(upright.GetProperty("walls").EnumerateArray()));
+        Assert.True(startY < endY, "近乎竖直的墙应自下而上");
     }
 
     [Fact]
