@@ -166,10 +166,10 @@ internal static class CadNormalizer
 
         // Both an absent value and a JSON literal null fall back to the same defaults.
         var options = string.IsNullOrWhiteSpace(optionsJson)
-            ? new AnalyzeOptions("auto", 120, 2800, false)
+            ? new AnalyzeOptions()
             : JsonSerializer.Deserialize<AnalyzeOptions>(
                 optionsJson,
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new AnalyzeOptions("auto", 120, 2800, false);
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new AnalyzeOptions();
         // Values are range-checked only after parsing. Malformed JSON throws JsonException, which
         // exits with 2 like the range errors.
         if (options.SingleWallThicknessMm is < 20 or > 1000)
