@@ -261,7 +261,7 @@ internal static class CadNormalizer
                 var b = structural[right];
                 // Absolute dot product, so opposite-facing lines also count as parallel. The
                 // cut-off is cos 1.5°, about 0.99966.
-                if (Math.Abs(a.Direction.X * b.Direction.X + a.Direction.Y * b.Direction.Y) < Math.Cos(1.5 * Math.PI / 180))
+                if (Math.Abs(a.Direction.Dot(b.Direction)) < Math.Cos(1.5 * Math.PI / 180))
                 {
                     continue;
                 }
@@ -408,7 +408,7 @@ internal static class CadNormalizer
     {
         var ad = a.End.Subtract(a.Start).Normalize();
         var bd = b.End.Subtract(b.Start).Normalize();
-        return Math.Abs(ad.X * bd.X + ad.Y * bd.Y);
+        return Math.Abs(ad.Dot(bd));
     }
 
     private static double CenterlineDistance(WallCandidate a, WallCandidate b)
@@ -422,12 +422,11 @@ internal static class CadNormalizer
     private static double EndpointOverlap(WallCandidate a, WallCandidate b)
     {
         var ad = a.End.Subtract(a.Start).Normalize();
-        var aLength = a.Length;
         var start = b.Start.Subtract(a.Start).Dot(ad);
         var end = b.End.Subtract(a.Start).Dot(ad);
         // b's ends are projected onto a's axis and clipped to 0..a.Length. The overlap is divided
         // by the shorter length, with 1 as the minimum to avoid division by zero.
-        var overlap = Math.Max(0, Math.Min(aLength, Math.Max(start, end)) - Math.Max(0, Math.Min(start, end)));
+        var overlap = Math.Max(0, Math.Min(a.Length, Math.Max(start, end)) - Math.Max(0, Math.Min(start, end)));
         return overlap / Math.Max(1, Math.Min(a.Length, b.Length));
     }
 
